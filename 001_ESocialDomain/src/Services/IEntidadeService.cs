@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+using ESocial.Domain.Models;
+
+namespace ESocial.Domain.Services
+{
+    public interface IEntidadeService
+    {
+        IEnumerable<Entidade> Entidades { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ESocial.Domain.Services
+{
+    public enum StatusTransmissaoService
+    {
+        Ocioso,
+        Enviando,
+        Consultando
+    }
+}
