@@ -91,7 +91,7 @@ namespace ESocial.Services
                         _context.Database.CurrentTransaction.Rollback();
                     }
 
-                    lote.Status = StatusLote.ERRO_PROCESSAMENTO;
+                    lote.Status = StatusLote.ErroInterno;
                     lote.DescricaoResposta = ex.Message + ex.StackTrace;
                     WriteLog(String.Format("Lote[{0}]-Consulta-Erro.txt", lote.Id), ex.Message + Environment.NewLine + ex.StackTrace);
                 }
@@ -130,7 +130,7 @@ namespace ESocial.Services
             var protocoloLote = new ProtocoloLote()
             {
                 Lote = lote.Id,
-                Tipo = TipoProtocoloLote.CONSULTA_LOTE,
+                Tipo = TipoProtocoloLote.Consulta,
                 XMLEnvio = Encoding.UTF8.GetBytes(xmlProtocolor),
             };
 
@@ -185,7 +185,7 @@ namespace ESocial.Services
             {
                 throw new InvalidOperationException(
                     string.Format("Protocolo inválido para transmissão, esperado o tipo de protocolo: {0}",
-                        TipoProtocoloLote.CONSULTA_LOTE));
+                        TipoProtocoloLote.Consulta));
             }
 
             using (var stream = new MemoryStream(protocoloLote.XMLEnvio))
@@ -210,7 +210,7 @@ namespace ESocial.Services
                     if (int.TryParse(status.cdResposta, out int codigo))
                     {
                         var statusLote = StatusLotePorCodigoRetorno(codigo);
-                        if (statusLote == StatusLote.AGUARDANDO_TRANSMISSAO || StatusLote.TRANSMITINDO == statusLote)
+                        if (statusLote == StatusLote.AguardandoProcessamento || StatusLote.NaFila == statusLote)
                         {
                             return;
                         }
@@ -316,7 +316,7 @@ namespace ESocial.Services
                 return new OcorrenciaLoteItem()
                 {
                     IdEvento = idEvento,
-                    Tipo = TipoOcorrenciaLoteItem.NENHUM,
+                    Tipo = TipoOcorrenciaLoteItem.NotificacaoRecibo,
                     Codigo = codigo,
                     Mensagem = processamento.descResposta,
                     NrRecibo = recibo.nrRecibo,
@@ -342,7 +342,7 @@ namespace ESocial.Services
                 return new OcorrenciaLoteItem()
                 {
                     IdEvento = idEvento,
-                    Tipo = tipo == 1 ? TipoOcorrenciaLoteItem.ERRO : TipoOcorrenciaLoteItem.ALERTA,
+                    Tipo = tipo == 1 ? TipoOcorrenciaLoteItem.Erro : TipoOcorrenciaLoteItem.Advertencia,
                     Codigo = codigo,
                     Mensagem = descricao.ToString(),
                     NrRecibo = recibo?.nrRecibo,
@@ -354,11 +354,11 @@ namespace ESocial.Services
         {
             if (lote.Ocorrencias.TotalRecibos == 0)
             {
-                lote.Status = StatusLote.INCONSISTENTE;
+                lote.Status = StatusLote.Inconsistente;
                 return;
             }
 
-            lote.Status = lote.Ocorrencias.TotalErros > 0 ? StatusLote.PARCIALMENTE_ARMAZENADO : StatusLote.ARMAZENADO;
+            lote.Status = lote.Ocorrencias.TotalErros > 0 ? StatusLote.ParcialmenteArmazenado : StatusLote.Armazenado;
         }
 
         private void ConfirmarProcessamento(Lote lote)
@@ -366,12 +366,12 @@ namespace ESocial.Services
             var tarefa = _tarefaService.Get(lote.TarefaTransmissao);
             if (lote.IsArmazenado || lote.IsParcialmenteArmazenado)
             {
-                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Transmissao_Sucesso);
+                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Processado);
                 BaixarInstanciasTarefa(lote);
             }
             else if (lote.IsInconsistente)
             {
-                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Transmissao_Erro);
+                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Erro);
                 BaixarInstanciasTarefa(lote);
             }
             else
@@ -395,7 +395,7 @@ namespace ESocial.Services
 
                 var status = !hasErro
                     ? StatusTransmissaoInstanciaTarefa.Sucesso
-                    : StatusTransmissaoInstanciaTarefa.Erro;
+                    : StatusTransmissaoInstanciaTarefa.Falha;
 
                 _instanciaTarefaService.AtualizarStatusTransmissao(itemLote.InstanciaTarefa, status, ocorrenciaItem?.NrRecibo);
             });

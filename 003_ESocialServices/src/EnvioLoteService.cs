@@ -78,7 +78,7 @@ namespace ESocial.Services
                         _context.Database.CurrentTransaction.Rollback();
                     }
 
-                    lote.Status = StatusLote.Erro;
+                    lote.Status = StatusLote.ErroInterno;
                     lote.DescricaoResposta = e.Message;
                     WriteLog($"Lote[{lote.Id}]-Envio-Erro.txt", e.Message + Environment.NewLine + e.StackTrace);
                 }
@@ -287,7 +287,7 @@ namespace ESocial.Services
 
             var tarefa = _tarefaService.Get(lote.TarefaTransmissao);
 
-            _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Completa);
+            _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Processado);
         }
 
         public void MarcarNovoEnvio(Lote lote)

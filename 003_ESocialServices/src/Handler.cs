@@ -58,9 +58,9 @@ namespace ESocial.Services
                 return StatusTransmissaoInstanciaTarefa.Sucesso;
 
             if (statusText.Equals("ERR", System.StringComparison.OrdinalIgnoreCase))
-                return StatusTransmissaoInstanciaTarefa.Erro;
+                return StatusTransmissaoInstanciaTarefa.Falha;
 
-            return StatusTransmissaoInstanciaTarefa.ConfirmacaoReenvio;
+            return StatusTransmissaoInstanciaTarefa.DadosGerados;
         }
 
         public static string DEL_GetValorStatusTransmissaoInstanciaTarefa(StatusTransmissaoInstanciaTarefa statusTransmissao)
@@ -69,7 +69,7 @@ namespace ESocial.Services
             {
                 case StatusTransmissaoInstanciaTarefa.Sucesso:
                     return "SUC";
-                case StatusTransmissaoInstanciaTarefa.Erro:
+                case StatusTransmissaoInstanciaTarefa.Falha:
                     return "ERR";
                 default:
                     return "DG";
@@ -80,7 +80,7 @@ namespace ESocial.Services
         {
             switch (tipoEvento)
             {
-                case TipoEvento.Tabela:
+                case TipoEvento.Inicial:
                     return "1";
                 case TipoEvento.NaoPeriodico:
                     return "2";
@@ -120,9 +120,9 @@ namespace ESocial.Services
             {
                 case StatusLote.AguardandoProcessamento:
                         return "Aguardando processamento";
-                    case StatusLote.Processado:
+                    case StatusLote.ProcessadoSucesso:
                         return "Processado com sucesso";
-                    case StatusLote.ProcessadoComAvisos:
+                    case StatusLote.ProcessadoAdvertencia:
                         return "Processado com advertências";
                     case StatusLote.NaoProcessadoIndisponibilidade:
                         return "Não processado por indisponibilidade do serviço e-Social";

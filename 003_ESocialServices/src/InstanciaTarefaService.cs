@@ -84,7 +84,7 @@ SELECT it.*,
                 new SqlParameter("mesRef", mesRef ?? -1)
                 ).ToList();
 
-            result.ForEach(i => { i.Status = !i.SignAt.HasValue ? StatusInstanciaTarefa.Pendente : i.Status; });
+            result.ForEach(i => { i.Status = !i.SignAt.HasValue ? StatusInstanciaTarefa.Aguardando : i.Status; });
 
             return result.ToArray();
         }
@@ -112,16 +112,16 @@ SELECT it.*,
             // status!
             if (validacao.Validacao.TotalErros > 0)
             {
-                instanciaTarefa.Status = StatusInstanciaTarefa.ErroValidacao;
+                instanciaTarefa.Status = StatusInstanciaTarefa.Inconsistente;
                 return;
             }
             if (validacao.Validacao.TotalAlertas > 0)
             {
-                instanciaTarefa.Status = StatusInstanciaTarefa.Alerta;
+                instanciaTarefa.Status = StatusInstanciaTarefa.IntegroAlertas;
                 return;
             }
 
-            instanciaTarefa.Status = StatusInstanciaTarefa.Ok;
+            instanciaTarefa.Status = StatusInstanciaTarefa.Integro;
         }
 
         public void Save(InstanciaTarefa item)

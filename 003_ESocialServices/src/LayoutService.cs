@@ -50,9 +50,9 @@ namespace ESocial.Services
 			{
 				case TipoEvento.Inicial:
 					return "1";
-				case TipoEvento.Exclusao:
+				case TipoEvento.Periodico:
 					return "3";
-				case TipoEvento.Alteracao:
+				case TipoEvento.NaoPeriodico:
 					return "2";
 				default:
 					break;
@@ -66,7 +66,7 @@ namespace ESocial.Services
 		{
 			get
 			{
-				return Handler.CurrentProfile.LayoutFileName;
+				return Path.Combine(_configService.ConfigDir, Handler.CurrentProfile.LayoutFileName);
 			}
 		}
 

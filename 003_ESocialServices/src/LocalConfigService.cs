@@ -1,7 +1,10 @@
 using ESocial.Domain.Models;
 using ESocial.Domain.Services;
 using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
 using System;
+using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -81,6 +84,19 @@ namespace ESocial.Services
             get
             {
                 return this.GetData().Ambiente.Equals(2);
+            }
+        }
+
+        public Version CurrentVersion => Assembly.GetEntryAssembly().GetName().Version;
+
+        public Info RemoteInfo
+        {
+            get
+            {
+                using (var client = new HttpClient())
+                {
+                    return JsonConvert.DeserializeObject<Info>(client.GetStringAsync(GetData().ESocialWebEP).Result);
+                }
             }
         }
     }

@@ -4,7 +4,6 @@ using ESocial.Domain.Services;
 using ESocial.Repo.Extensions;
 using ESocial.Repo.Pritenor;
 using ESocial.Services.Receita;
-using ESocial.Services.Receita.Responses;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -96,7 +95,7 @@ ORDER BY Id_Lote");
                     CarregarItens(lote);
             }
 
-            return lotes.Where(l => l.Itens.Count > 0).ToArray();
+            return lotes.Where(l => !comItens || l.Itens.Count > 0).ToArray();
 
         }
         public void CarregarItens(Lote lote)
@@ -210,7 +209,7 @@ WHERE er.Id_Tarefa = ie.Id_Tarefa
                                 Evento = tarefaRemessa.Evento,
                                 Itens = new List<ItemLote>(),
                                 Protocolos = new List<ProtocoloLote>(),
-                                Status = StatusLote.Aguardando,
+                                Status = StatusLote.AguardandoProcessamento,
                                 TipoInscricao = entidadeTransmissao.TipoInscricao,
                                 Inscricao = entidadeTransmissao.NrInscricao
                             };
@@ -330,15 +329,15 @@ INSERT INTO Lote (
             switch (codigoRetorno)
             {
                 case 101:
-                    return StatusLote.Aguardando;
+                    return StatusLote.AguardandoProcessamento;
                 case 201:
-                    return StatusLote.ProcessadoComSucesso;
+                    return StatusLote.ProcessadoSucesso;
                 case 202:
-                    return StatusLote.ProcessadoComAdvertencia;
+                    return StatusLote.ProcessadoAdvertencia;
                 case 203:
-                    return StatusLote.NaFilaDeProcessamento;
+                    return StatusLote.NaFila;
                 case 301:
-                    return StatusLote.ErroServidor;
+                    return StatusLote.NaoProcessadoIndisponibilidade;
                 default:
                     return StatusLote.Rejeitado;
             }

@@ -19,6 +19,7 @@ namespace ESocial.Repo.Pritenor
         public DbSet<Lote> Lote { get; set; }
         public DbSet<ItemLote> ItensLote { get; set; }
         public DbSet<MaxLote> MaxLote { get; set; }
+        public DbSet<Instancia> Instancia { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
@@ -42,6 +43,7 @@ namespace ESocial.Repo.Pritenor
             modelBuilder.ApplyConfiguration(new TarefaMapping());
             modelBuilder.ApplyConfiguration(new ItemLoteMapping());
             modelBuilder.ApplyConfiguration(new MaxLoteMapping());
+            modelBuilder.ApplyConfiguration(new InstanciaMapping());
 
             base.OnModelCreating(modelBuilder);
 

@@ -13,7 +13,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using static ESocial.Domain.Services.TarefaWorkerBase;
 using Xml = System.Xml;
 
 namespace ESocial.Services.Transmissao
@@ -140,7 +139,7 @@ namespace ESocial.Services.Transmissao
             var result = new ProtocoloLote()
             {
                 XMLEnvio = Encoding.UTF8.GetBytes(xmlString),
-                Tipo = TipoProtocoloLote.ConsultaLote
+                Tipo = TipoProtocoloLote.Consulta
             };
 
             if (lote.Protocolos == null) lote.Protocolos = new List<ProtocoloLote>();
@@ -175,7 +174,7 @@ namespace ESocial.Services.Transmissao
             // necessário enviar o xml de consulta do lote
             if (protocoloLote.IsConsultaLote == false)
             {
-                throw new InvalidOperationException($@"Protocolo inválido para transmissão, esperado o tipo de protocolo: {TipoProtocoloLote.ConsultaLote}");
+                throw new InvalidOperationException($@"Protocolo inválido para transmissão, esperado o tipo de protocolo: {TipoProtocoloLote.Consulta}");
             }
 
             using (MemoryStream xml = new MemoryStream(protocoloLote.XMLEnvio))
@@ -292,7 +291,7 @@ namespace ESocial.Services.Transmissao
 
                 var result = new OcorrenciaLoteItem();
                 result.IdEvento = idEvento;
-                result.Tipo = TipoOcorrenciaLoteItem.Recibo;
+                result.Tipo = TipoOcorrenciaLoteItem.NotificacaoRecibo;
                 result.Codigo = cdResp;
                 result.Mensagem = processamento.descResposta;
                 result.NrRecibo = recibo == null ? null : recibo.nrRecibo;
@@ -312,7 +311,7 @@ namespace ESocial.Services.Transmissao
 
             var ocorrencia = new OcorrenciaLoteItem();
             ocorrencia.IdEvento = idEvento;
-            ocorrencia.Tipo = tipo == 1 ? TipoOcorrenciaLoteItem.Erro : TipoOcorrenciaLoteItem.Alerta;
+            ocorrencia.Tipo = tipo == 1 ? TipoOcorrenciaLoteItem.Erro : TipoOcorrenciaLoteItem.Advertencia;
             ocorrencia.Codigo = codigo;
             ocorrencia.Mensagem = descricao;
             ocorrencia.NrRecibo = recibo?.nrRecibo;
@@ -346,13 +345,13 @@ namespace ESocial.Services.Transmissao
 
             if (lote.IsArmazenado || lote.IsParcialmenteArmazenado)
             {
-                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Concluida);
+                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Processado);
                 BaixarInstanciasTarefa(lote);
                 return;
             }
             else if (lote.IsInconsistente)
             {
-                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Falha);
+                _tarefaService.AtualizarStatus(tarefa, StatusTarefa.Erro);
                 BaixarInstanciasTarefa(lote);
                 return;
             }

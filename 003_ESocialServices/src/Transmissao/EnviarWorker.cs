@@ -349,7 +349,7 @@ namespace ESocial.Services.Transmissao
 			OnAction?.Invoke($"Confirmando lote {Handler.GetDescricao(lote.Status)}", ref _Abort);
 			/// ENCERRA A TAREFA DE TRANSMISSÃO
 			var tarefaTransmissao = _tarefaService.Get(lote.TarefaTransmissao);
-			_tarefaService.AtualizarStatus(tarefaTransmissao, StatusTarefa.Sucesso);
+			_tarefaService.AtualizarStatus(tarefaTransmissao, StatusTarefa.Processado);
 		}
 		private void Salvar(Lote lote)
 		{

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using global::ESocial.Assets.Helpers;
 using global::ESocial.Assets.XML;
 using global::ESocial.Services.Receita;
 using Environment = System.Environment;
@@ -151,13 +152,13 @@ namespace ESocial.Services.Transmissao
                 switch (lote.CodResposta)
                 {
                     case 101:
-                        lote.Status = StatusLote.Recepcionado;
+                        lote.Status = StatusLote.AguardandoProcessamento;
                         return;
                     case 201:
-                        lote.Status = StatusLote.Processado;
+                        lote.Status = StatusLote.ProcessadoSucesso;
                         return;
                     case 202:
-                        lote.Status = StatusLote.ParcialmenteProcessado;
+                        lote.Status = StatusLote.ProcessadoAdvertencia;
                         return;
                     case 301:
                         lote.Status = StatusLote.NaoProcessadoIndisponibilidade;
@@ -165,7 +166,7 @@ namespace ESocial.Services.Transmissao
                 }
             }
 
-            lote.Status = StatusLote.NaoProcessado;
+            lote.Status = StatusLote.Rejeitado;
         }
 
         /// <summary>
@@ -221,9 +222,7 @@ namespace ESocial.Services.Transmissao
         /// <returns>Elemento Xml.</returns>
         public XmlElement ParseXElementToXmlElement(XElement rootElement)
         {
-            var xd = new XmlDocument();
-            xd.Load(rootElement.CreateReader());
-            return xd.DocumentElement;
+            return rootElement.ParseToXmlElement();
         }
         #endregion
     }

@@ -79,7 +79,7 @@ namespace wsConsultarLote_ProducaoRestrita {
             throw new System.InvalidOperationException(string.Format("Não foi possível encontrar o ponto de extremidade com o nome \'{0}\'.", endpointConfiguration));
         }
         
-        private static System.ServiceModel.Channels.Binding GetDefaultBinding() {
+        protected static System.ServiceModel.Channels.Binding GetDefaultBinding() {
             return ServicoConsultarLoteEventosClient.GetBindingForEndpoint(EndpointConfiguration.Servicos_Empregador_ServicoConsultarLoteEventos);
         }
         
