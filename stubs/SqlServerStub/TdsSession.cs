@@ -23,7 +23,6 @@ public sealed class TdsSession(TcpClient client, string folder)
 
     readonly NetworkStream stream = client.GetStream();
     readonly TdsWriter w = new();
-    int packetSize = 4096;
     SqliteConnection? db;
     byte[]? transaction;
 
@@ -48,7 +47,7 @@ public sealed class TdsSession(TcpClient client, string folder)
                     w.Error(50000, e.Message);
                     w.WriteDone(TdsWriter.Done, TdsWriter.DoneError, 0, 0);
                 }
-                w.Send(stream, packetSize);
+                w.Send(stream);
             }
         }
         catch (Exception e) when (e is not IOException)
@@ -119,7 +118,7 @@ public sealed class TdsSession(TcpClient client, string folder)
 
     void Login(byte[] data)
     {
-        packetSize = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8)), 512, 32767);
+        int packetSize = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8)), 512, 32767);
         int offset = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(68));
         int length = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(70));
         string database = Encoding.Unicode.GetString(data, offset, length * 2);
@@ -133,7 +132,8 @@ public sealed class TdsSession(TcpClient client, string folder)
         w.LoginAck();
         w.EnvChange(4, packetSize.ToString(Inv), "4096");
         w.WriteDone(TdsWriter.Done, 0, 0, 0);
-        w.Send(stream, 4096);
+        w.Send(stream);
+        w.PacketSize = packetSize;
     }
 
     void Exec(string sql)

@@ -19,15 +19,19 @@ public sealed class TdsWriter
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     readonly MemoryStream buffer = new();
+    readonly List<long> breaks = [];
     long lastDone = -1;
 
     public long Mark => buffer.Length;
+
+    public int PacketSize { get; set; } = 4096;
 
     public bool HasDone => lastDone >= 0;
 
     public void Truncate(long mark)
     {
         buffer.SetLength(mark);
+        breaks.RemoveAll(b => b >= mark);
         lastDone = lastDone >= mark ? -1 : lastDone;
     }
 
@@ -187,10 +191,10 @@ public sealed class TdsWriter
                 Bytes((v is byte[] g ? new Guid(g) : Guid.Parse(Convert.ToString(v, Inv)!)).ToByteArray());
                 break;
             case ColumnKind.Text:
-                Plp(Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, Inv)!));
+                Plp(Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, Inv)!), 2);
                 break;
             case ColumnKind.Binary:
-                Plp(v as byte[] ?? Encoding.UTF8.GetBytes(Convert.ToString(v, Inv)!));
+                Plp(v as byte[] ?? Encoding.UTF8.GetBytes(Convert.ToString(v, Inv)!), 1);
                 break;
             default:
                 int size = IntSize(c.Kind);
@@ -205,19 +209,24 @@ public sealed class TdsWriter
         }
     }
 
-    void Plp(byte[] data)
+    // Each PLP value starts a packet and each chunk fills one, so that no chunk or length spans two packets.
+    void Plp(byte[] data, int unit)
     {
+        breaks.Add(buffer.Length);
         Long(data.Length);
-        if (data.Length > 0)
+        for (int offset = 0, n; offset < data.Length; offset += n)
         {
-            Int(data.Length);
-            Bytes(data);
+            n = Math.Min(data.Length - offset, (PacketSize - 8 - (int)(buffer.Length - breaks[^1]) - 4) / unit * unit);
+            Int(n);
+            Bytes(data.AsSpan(offset, n));
+            if (offset + n < data.Length) breaks.Add(buffer.Length);
         }
         Int(0);
     }
 
-    // Sends everything written so far as one message; the last DONE token loses its MORE bit.
-    public void Send(Stream stream, int packetSize)
+    // Sends everything written so far as one message, in one write so that the client reads whole packets;
+    // the last DONE token loses its MORE bit.
+    public void Send(Stream stream)
     {
         if (buffer.Length == 0)
         {
@@ -230,17 +239,21 @@ public sealed class TdsWriter
         }
         int length = (int)buffer.Length, offset = 0;
         byte packetId = 1;
+        var message = new MemoryStream();
         do
         {
-            int n = Math.Min(packetSize - 8, length - offset);
+            long next = breaks.FirstOrDefault(b => b > offset, length);
+            int n = (int)Math.Min(PacketSize - 8, Math.Min(next, length) - offset);
             bool last = offset + n == length;
-            stream.Write([0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, packetId++, 0]);
-            stream.Write(data, offset, n);
+            message.Write([0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, packetId++, 0]);
+            message.Write(data, offset, n);
             offset += n;
         }
         while (offset < length);
+        stream.Write(message.GetBuffer(), 0, (int)message.Length);
         stream.Flush();
         buffer.SetLength(0);
+        breaks.Clear();
         lastDone = -1;
     }
 }
