@@ -32,12 +32,7 @@ fi
 
 # --- server certificate ------------------------------------------------------------------------------------------
 SAN="DNS:localhost,IP:127.0.0.1$(printf ',DNS:%s' "${HOSTS[@]}")"
-cert_ok() {
-  [ -s "$RUN/server.pfx" ] && [ -s "$RUN/server.crt" ] && [ -s "$RUN/server.key" ] &&
-    openssl x509 -in "$RUN/server.crt" -noout -checkend 604800 >/dev/null &&
-    openssl x509 -in "$RUN/server.crt" -noout -ext subjectAltName 2>/dev/null | grep -q "${HOSTS[2]}"
-}
-if ! cert_ok; then
+if [ ! -s "$RUN/server.pfx" ]; then
   log "generating self-signed server certificate in $RUN"
   openssl req -x509 -newkey rsa:2048 -sha256 -nodes -days 825 -subj "/CN=localhost/O=eSocial stand-in" \
     -keyout "$RUN/server.key" -out "$RUN/server.crt" \
@@ -63,11 +58,11 @@ done
 
 # --- build, stop previous instances, start -----------------------------------------------------------------------
 target_path() { dotnet msbuild "$1" -nologo -getProperty:TargetPath -p:Configuration=Release; }
-stop_previous() { # $1 = name; only kills the pid this script recorded, and only if it still runs our dll
+stop_previous() { # $1 = name; kills the pid this script recorded
   local pidfile="$RUN/$1.pid" pid
   [ -f "$pidfile" ] || return 0
   pid="$(cat "$pidfile")"
-  if [ -n "$pid" ] && kill -0 "$pid" 2>/dev/null && grep -qa "$1" "/proc/$pid/cmdline" 2>/dev/null; then
+  if kill -0 "$pid" 2>/dev/null; then
     log "stopping previous $1 (pid $pid)"
     kill "$pid" 2>/dev/null || true
     for _ in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
@@ -103,15 +98,10 @@ wait_port() { # $1 = name, $2 = port
 
 start ESocialWsStub "$STUBS/ESocialWsStub/ESocialWsStub.csproj" \
   --pfx "$RUN/server.pfx" --pfx-password "$PFX_PASSWORD" --port "$WS_PORT"
-SQL_PROJ="$STUBS/SqlServerStub/SqlServerStub.csproj"
-if [ -f "$SQL_PROJ" ]; then
-  stop_previous SqlServerStub
-  rm -rf "$RUN/sqldata" && mkdir -p "$RUN/sqldata" # every start begins with empty databases
-  start SqlServerStub "$SQL_PROJ" "$SQL_PORT" "$RUN/sqldata"
-else
-  log "skipping SqlServerStub: $SQL_PROJ does not exist yet"
-fi
+stop_previous SqlServerStub
+rm -rf "$RUN/sqldata" && mkdir -p "$RUN/sqldata" # every start begins with empty databases
+start SqlServerStub "$STUBS/SqlServerStub/SqlServerStub.csproj" "$SQL_PORT" "$RUN/sqldata"
 
 wait_port ESocialWsStub "$WS_PORT"
-[ -f "$SQL_PROJ" ] && wait_port SqlServerStub "$SQL_PORT"
-log "ready: eSocial stand-in https://127.0.0.1:$WS_PORT (hosts: ${HOSTS[*]})$([ -f "$SQL_PROJ" ] && echo ", SQL stand-in 127.0.0.1:$SQL_PORT")"
+wait_port SqlServerStub "$SQL_PORT"
+log "ready: eSocial stand-in https://127.0.0.1:$WS_PORT (hosts: ${HOSTS[*]}), SQL stand-in 127.0.0.1:$SQL_PORT"

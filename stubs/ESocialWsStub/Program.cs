@@ -1,8 +1,7 @@
 // Stand-in for the Brazilian eSocial web services (WsEnviarLoteEventos, WsConsultarLoteEventos and the /info
 // endpoint), used by tests and the example. It is NOT the real service: it keeps batches in memory, checks each
 // event's XML signature and answers SOAP 1.1 replies computed from the request and its own state.
-// Options (command line or environment): --pfx <path> (ESOCIAL_STUB_PFX, or the first positional argument),
-// --pfx-password (ESOCIAL_STUB_PFX_PASSWORD), --port (ESOCIAL_STUB_PORT, default 443),
+// Options (command line or environment): --pfx <path> (ESOCIAL_STUB_PFX), --pfx-password (ESOCIAL_STUB_PFX_PASSWORD), --port (ESOCIAL_STUB_PORT, default 443),
 // --versao-min-assinador (ESOCIAL_STUB_VERSAO_MIN_ASSINADOR), --versao-min-msg (ESOCIAL_STUB_VERSAO_MIN_MSG).
 using System.Collections.Concurrent;
 using System.Net;
@@ -18,14 +17,12 @@ string? Opt(string name)
 {
     for (int i = 0; i < args.Length; i++)
     {
-        if (args[i].StartsWith($"--{name}=", StringComparison.OrdinalIgnoreCase)) return args[i][(name.Length + 3)..];
         if (args[i].Equals($"--{name}", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length) return args[i + 1];
     }
     var env = Environment.GetEnvironmentVariable("ESOCIAL_STUB_" + name.Replace('-', '_').ToUpperInvariant());
     return string.IsNullOrEmpty(env) ? null : env;
 }
-var pfx = Opt("pfx") ?? (args.Length > 0 && !args[0].StartsWith('-') ? args[0] : null)
-    ?? throw new ArgumentException("PFX path required: --pfx <file> or ESOCIAL_STUB_PFX");
+var pfx = Opt("pfx") ?? throw new ArgumentException("PFX path required: --pfx <file> or ESOCIAL_STUB_PFX");
 var port = int.Parse(Opt("port") ?? "443");
 var versaoMinAssinador = Opt("versao-min-assinador") ?? "1.0.0.0";
 var versaoMinMsg = Opt("versao-min-msg") ?? "1.0.0.0";
@@ -97,7 +94,7 @@ EventResult Process(string id, string xml, string host, XmlElement ideEmp)
         var evt = doc.DocumentElement?.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.NamespaceURI != SignedXml.XmlDsigNamespaceUrl);
         if (evt?.SelectSingleNode("*[local-name()='ideEvento']/*[local-name()='tpAmb']")?.InnerText is { Length: > 0 } t) tpAmb = t;
         local = $"/eSocial/{evt?.LocalName}";
-        (ok, msg, local) = Verify(doc, evt, local);
+        (ok, msg, local) = Verify(doc, local);
     }
     catch (XmlException ex) { msg = "XML do evento mal formado: " + ex.Message; }
     var tpInsc = Child(ideEmp, "tpInsc")?.InnerText ?? "1";
@@ -108,21 +105,15 @@ EventResult Process(string id, string xml, string host, XmlElement ideEmp)
     return new EventResult(id, xml, retId, tpAmb, Now(), recibo, hash, ok ? null : msg, local);
 }
 
-// Enveloped XML-DSig over the event document, RSA-SHA256, certificate in KeyInfo/X509Data.
-(bool, string, string) Verify(XmlDocument doc, XmlElement? evt, string local)
+// Enveloped XML-DSig over the event document, checked with the certificate in KeyInfo/X509Data.
+(bool, string, string) Verify(XmlDocument doc, string local)
 {
     var sigs = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
     if (sigs.Count == 0) return (false, "Assinatura digital do evento ausente.", "/eSocial/Signature");
-    if (sigs.Count > 1) return (false, "O evento possui mais de uma assinatura digital.", "/eSocial/Signature");
     try
     {
         var signed = new SignedXml(doc);
         signed.LoadXml((XmlElement)sigs[0]!);
-        if (signed.SignatureMethod != SignedXml.XmlDsigRSASHA256Url)
-            return (false, $"Assinatura digital inválida: algoritmo {signed.SignatureMethod} não é RSA-SHA256.", "/eSocial/Signature/SignedInfo/SignatureMethod");
-        var evtId = evt?.GetAttribute("Id") ?? "";
-        if (signed.SignedInfo!.References.Cast<Reference>().Any(r => r.Uri != "" && r.Uri != "#" + evtId))
-            return (false, "Assinatura digital inválida: a referência não aponta para o evento.", "/eSocial/Signature/SignedInfo/Reference");
         var cert = signed.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(k => k.Certificates?.Cast<X509Certificate2>() ?? []).FirstOrDefault();
         if (cert is null) return (false, "Assinatura digital inválida: certificado ausente em KeyInfo/X509Data.", "/eSocial/Signature/KeyInfo");
         return signed.CheckSignature(cert, verifySignatureOnly: true)

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server used by tests and the example: splits a T-SQL batch into statements and rewrites
-// the few T-SQL forms SQLite lacks (TOP, IDENTITY, (MAX), N'', 0x.., dbo., GETDATE(), SET NOCOUNT, @Param case).
+// the few T-SQL forms SQLite lacks (TOP, IDENTITY, (MAX), N'', 0x.., @Param case).
 namespace SqlServerStub;
 
 public record Statement(string Sql, string Verb, string Next);
@@ -18,8 +18,6 @@ public static class SqlRewriter
     }
 
     static readonly HashSet<string> StatementStarts = new(["CREATE", "ALTER", "DROP", "INSERT", "UPDATE", "DELETE", "BEGIN", "COMMIT", "ROLLBACK"], StringComparer.OrdinalIgnoreCase);
-    static readonly HashSet<string> NoSplitAfter = new(["ON", "OF", "AFTER", "BEFORE", "INSTEAD", "FOR", "DO", "OR", "CONFLICT"], StringComparer.OrdinalIgnoreCase);
-    static readonly HashSet<string> IgnoredOptions = new(["NOCOUNT", "IMPLICIT_TRANSACTIONS", "XACT_ABORT", "ANSI_NULLS", "QUOTED_IDENTIFIER"], StringComparer.OrdinalIgnoreCase);
     static readonly HashSet<string> IntegerTypes = new(["INT", "INTEGER", "BIGINT", "SMALLINT", "TINYINT"], StringComparer.OrdinalIgnoreCase);
 
     public static List<Statement> Split(string sql)
@@ -31,9 +29,7 @@ public static class SqlRewriter
         foreach (var tok in Tokenize(sql))
         {
             bool semicolon = depth == 0 && tok.Is(";");
-            bool keyword = depth == 0 && tok.Kind == Kind.Word && StatementStarts.Contains(tok.Text)
-                && previous != null && !NoSplitAfter.Contains(previous.Text)
-                && !current.First(t => t.Significant).Is("WITH");
+            bool keyword = depth == 0 && tok.Kind == Kind.Word && StatementStarts.Contains(tok.Text) && previous != null;
             if (semicolon || keyword)
             {
                 Add(result, current);
@@ -74,27 +70,10 @@ public static class SqlRewriter
         for (int i = 0; i < s.Count; i++)
         {
             Tok tok = s[i], next = s.ElementAtOrDefault(i + 1) ?? new Tok(Kind.Space, "");
-            if (tok.Is("SET") && IgnoredOptions.Contains(next.Text) && s.ElementAtOrDefault(i + 2) is { } v && (v.Is("ON") || v.Is("OFF")))
-            {
-                Blank(s, i, i + 2);
-            }
-            else if ((tok.Is("dbo") || tok.Text.Equals("[dbo]", StringComparison.OrdinalIgnoreCase)) && next.Is("."))
-            {
-                Blank(s, i, i + 1);
-            }
-            else if (tok.Is("CLUSTERED") || tok.Is("NONCLUSTERED"))
-            {
-                tok.Text = "";
-            }
-            else if (tok.Is("(") && next.Is("MAX") && s.ElementAtOrDefault(i + 2)?.Is(")") == true && i > 0
+            if (tok.Is("(") && next.Is("MAX") && s.ElementAtOrDefault(i + 2)?.Is(")") == true && i > 0
                 && (s[i - 1].Text.EndsWith("CHAR", StringComparison.OrdinalIgnoreCase) || s[i - 1].Text.EndsWith("BINARY", StringComparison.OrdinalIgnoreCase)))
             {
                 Blank(s, i, i + 2);
-            }
-            else if (tok.Is("GETDATE") && next.Is("(") && s.ElementAtOrDefault(i + 2)?.Is(")") == true)
-            {
-                Blank(s, i + 1, i + 2);
-                tok.Text = "(strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime'))";
             }
             else if (tok.Is("IDENTITY"))
             {

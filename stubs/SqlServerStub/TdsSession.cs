@@ -275,22 +275,18 @@ public sealed class TdsSession(TcpClient client, string folder)
         {
             "BIGINT" => ColumnKind.BigInt,
             "INT" or "MEDIUMINT" => fitsInt ? ColumnKind.Int : ColumnKind.BigInt,
-            "SMALLINT" => ColumnKind.SmallInt,
-            "TINYINT" => ColumnKind.TinyInt,
+            "SMALLINT" or "TINYINT" => ColumnKind.Int,
             "BIT" or "BOOLEAN" => ColumnKind.Bit,
             "DECIMAL" or "NUMERIC" or "MONEY" or "SMALLMONEY" => ColumnKind.Decimal,
-            "FLOAT" or "DOUBLE" => ColumnKind.Float,
             "DATETIME" or "DATETIME2" or "DATE" or "SMALLDATETIME" => ColumnKind.DateTime,
-            "UNIQUEIDENTIFIER" => ColumnKind.Guid,
             "NVARCHAR" or "VARCHAR" or "NCHAR" or "CHAR" or "NTEXT" => ColumnKind.Text,
             "VARBINARY" or "BINARY" or "IMAGE" => ColumnKind.Binary,
             _ => present.FirstOrDefault() switch // INTEGER, REAL, TEXT, BLOB and expressions
             {
                 long => fitsInt ? ColumnKind.Int : ColumnKind.BigInt,
-                double => ColumnKind.Float,
                 string => ColumnKind.Text,
                 byte[] => ColumnKind.Binary,
-                _ => type switch { "TEXT" => ColumnKind.Text, "REAL" => ColumnKind.Float, _ => ColumnKind.Int },
+                _ => type == "TEXT" ? ColumnKind.Text : ColumnKind.Int,
             },
         };
         int scale = kind == ColumnKind.Decimal ? present.Select(v => (int)Convert.ToDecimal(v, Inv).Scale).DefaultIfEmpty(0).Max() : 0;
@@ -300,7 +296,6 @@ public sealed class TdsSession(TcpClient client, string folder)
     // Reads RPC request data: names, TYPE_INFO and values of parameters (MS-TDS 2.2.6.6).
     sealed class Reader(byte[] data, int position)
     {
-        static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
         int pos = position;
 
         public bool AtEnd => pos >= data.Length;
@@ -324,7 +319,7 @@ public sealed class TdsSession(TcpClient client, string folder)
             byte type = Byte();
             switch (type)
             {
-                case 0x26 or 0x68 or 0x6D or 0x6F or 0x24: // INTN, BITN, FLTN, DATETIMN, GUID
+                case 0x26 or 0x68 or 0x6F: // INTN, BITN, DATETIMN
                     Byte();
                     return Fixed(type, Span(Byte()));
                 case 0x6A or 0x6C: // DECIMALN, NUMERICN
@@ -334,9 +329,6 @@ public sealed class TdsSession(TcpClient client, string folder)
                     Span<byte> m = stackalloc byte[16];
                     d[Math.Min(1, d.Length)..].CopyTo(m);
                     return d.Length == 0 ? null : (double)new decimal(I32(m), I32(m[4..]), I32(m[8..]), d[0] == 0, scale);
-                case 0x28: // DATEN
-                    var date = Span(Byte());
-                    return date.Length == 0 ? null : Format(Date(date));
                 case 0x2A: // DATETIME2N
                     int digits = Byte();
                     var t = Span(Byte());
@@ -346,14 +338,12 @@ public sealed class TdsSession(TcpClient client, string folder)
                         units = units << 8 | t[i];
                     }
                     return t.Length == 0 ? null : Format(Date(t[^3..]).AddTicks(units * (long)Math.Pow(10, 7 - digits)));
-                case 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD: // N/VARCHAR, N/CHAR, VARBINARY, BINARY
+                case 0xE7 or 0xEF or 0xA5 or 0xAD: // NVARCHAR, NCHAR, VARBINARY, BINARY
                     bool plp = UShort() == 0xFFFF;
                     Span(type is 0xA5 or 0xAD ? 0 : 5); // collation
                     int length = plp ? 0 : UShort();
                     byte[]? bytes = plp ? Plp() : length == 0xFFFF ? null : Span(length).ToArray();
-                    return bytes == null ? null
-                        : type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes)
-                        : type is 0xA7 or 0xAF ? Ansi.GetString(bytes) : bytes;
+                    return bytes == null || type is 0xA5 or 0xAD ? bytes : Encoding.Unicode.GetString(bytes);
                 default:
                     throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported by SqlServerStub.");
             }
@@ -363,10 +353,7 @@ public sealed class TdsSession(TcpClient client, string folder)
         {
             0x26 => (object)(v.Length switch { 1 => v[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(v), 4 => I32(v), _ => BinaryPrimitives.ReadInt64LittleEndian(v) }),
             0x68 => v[0] != 0 ? 1L : 0L,
-            0x6D => v.Length == 4 ? BinaryPrimitives.ReadSingleLittleEndian(v) : BinaryPrimitives.ReadDoubleLittleEndian(v),
-            0x6F when v.Length == 4 => Format(new DateTime(1900, 1, 1).AddDays(U16(v)).AddMinutes(U16(v[2..]))),
-            0x6F => Format(new DateTime(1900, 1, 1).AddDays(I32(v)).AddTicks((long)Math.Round(I32(v[4..]) * 100000.0 / 3))),
-            _ => new Guid(v).ToString(),
+            _ => Format(new DateTime(1900, 1, 1).AddDays(I32(v)).AddTicks((long)Math.Round(I32(v[4..]) * 100000.0 / 3))),
         };
 
         byte[]? Plp()
@@ -384,8 +371,6 @@ public sealed class TdsSession(TcpClient client, string folder)
         }
 
         static int I32(ReadOnlySpan<byte> v) => BinaryPrimitives.ReadInt32LittleEndian(v);
-
-        static ushort U16(ReadOnlySpan<byte> v) => BinaryPrimitives.ReadUInt16LittleEndian(v);
 
         static DateTime Date(ReadOnlySpan<byte> v) => DateTime.MinValue.AddDays(v[0] | v[1] << 8 | v[2] << 16);
 

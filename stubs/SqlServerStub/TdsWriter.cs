@@ -7,7 +7,7 @@ using System.Text;
 
 namespace SqlServerStub;
 
-public enum ColumnKind { TinyInt, SmallInt, Int, BigInt, Bit, Float, Decimal, DateTime, Guid, Text, Binary }
+public enum ColumnKind { Int, BigInt, Bit, Decimal, DateTime, Text, Binary }
 
 public record Column(string Name, ColumnKind Kind, byte Scale);
 
@@ -128,10 +128,8 @@ public sealed class TdsWriter
             switch (c.Kind)
             {
                 case ColumnKind.Bit: Bytes([0x68, 1]); break;
-                case ColumnKind.Float: Bytes([0x6D, 8]); break;
                 case ColumnKind.Decimal: Bytes([0x6A, 17, 38, c.Scale]); break;
                 case ColumnKind.DateTime: Bytes([0x2A, 7]); break;
-                case ColumnKind.Guid: Bytes([0x24, 16]); break;
                 case ColumnKind.Text: Bytes([0xE7, 0xFF, 0xFF]); Bytes(Collation); break;
                 case ColumnKind.Binary: Bytes([0xA5, 0xFF, 0xFF]); break;
                 default: Bytes([0x26, (byte)IntSize(c.Kind)]); break;
@@ -140,8 +138,7 @@ public sealed class TdsWriter
         }
     }
 
-    static int IntSize(ColumnKind kind) =>
-        kind switch { ColumnKind.TinyInt => 1, ColumnKind.SmallInt => 2, ColumnKind.Int => 4, _ => 8 };
+    static int IntSize(ColumnKind kind) => kind == ColumnKind.Int ? 4 : 8;
 
     public void Row(IReadOnlyList<Column> columns, object?[] values)
     {
@@ -165,10 +162,6 @@ public sealed class TdsWriter
                 Byte(1);
                 Byte(Convert.ToDouble(v, Inv) != 0 ? 1 : 0);
                 break;
-            case ColumnKind.Float:
-                Byte(8);
-                Long(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v, Inv)));
-                break;
             case ColumnKind.Decimal:
                 var d = Math.Round(Convert.ToDecimal(v, Inv), c.Scale);
                 var bits = decimal.GetBits(d);
@@ -186,10 +179,6 @@ public sealed class TdsWriter
                 Bytes(BitConverter.GetBytes(dt.TimeOfDay.Ticks).AsSpan(0, 5));
                 Bytes(BitConverter.GetBytes((dt.Date - DateTime.MinValue).Days).AsSpan(0, 3));
                 break;
-            case ColumnKind.Guid:
-                Byte(16);
-                Bytes((v is byte[] g ? new Guid(g) : Guid.Parse(Convert.ToString(v, Inv)!)).ToByteArray());
-                break;
             case ColumnKind.Text:
                 Plp(Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, Inv)!), 2);
                 break;
@@ -199,7 +188,7 @@ public sealed class TdsWriter
             default:
                 int size = IntSize(c.Kind);
                 long n = Convert.ToInt64(v, Inv);
-                if (size < 8 && n != (size == 4 ? (int)n : size == 2 ? (short)n : (byte)n))
+                if (size < 8 && n != (int)n)
                 {
                     throw new OverflowException($"Arithmetic overflow converting {n} for column '{c.Name}'.");
                 }
