@@ -57,6 +57,7 @@ namespace ESocial.Tests
             Assert.Equal("S-1000", evento.Identificador);
             Assert.IsType<InicialPeriodicidadeEvento>(evento.Periodicidade);
             Assert.Equal(TipoEvento.Inicial, evento.Tipo);
+            Assert.Equal(new System.Version(1, 2, 0), evento.Versao);
             Assert.Equal("S-1000", env.Layout.Get(useCache: true).Eventos[0].Identificador);
 
             Assert.Equal("1", env.Layout.GetIdTipoEvento(TipoEvento.Inicial));

@@ -61,7 +61,13 @@ namespace ESocial.Domain.Models {
 
         public PeriodicidadeEvento Periodicidade { get; set; }
 
+        [XmlIgnore]
         public Version Versao { get; set; }
+        /// <summary>
+        /// Version has no read/write properties for XmlSerializer, so Versao travels as its text, e.g. "1.2.0".
+        /// </summary>
+        [XmlElement("Versao")]
+        public string VersaoTexto { get => Versao?.ToString(); set => Versao = string.IsNullOrEmpty(value) ? null : Version.Parse(value); }
         public string SchemaName { get; set; }
         public TabelaTag Grupo { get; set; }
         public TipoEvento Tipo { get; set; }
