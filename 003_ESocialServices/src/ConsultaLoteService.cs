@@ -331,7 +331,8 @@ namespace ESocial.Services
                 string descricao = string.Empty;
                 if (item.descricao is System.Dynamic.ExpandoObject)
                 {
-                    string[] values = ((IEnumerable)((System.Collections.Generic.IDictionary<string, object>)item.descricao)["#text"]).Cast<object>().Select(x => x.ToString()).ToArray();
+                    object textos = ((System.Collections.Generic.IDictionary<string, object>)item.descricao)["#text"];
+                    string[] values = (textos is string ? new[] { textos } : ((IEnumerable)textos).Cast<object>()).Select(x => x.ToString()).ToArray();
                     descricao = string.Join(" ", values);
                 }
                 else

@@ -52,7 +52,7 @@ namespace ESocial.Services
                         Validar(profile, protocoloLote);
                         Transmitir(lote, protocoloLote, certificate);
 
-                        if (lote.IsProcessado)
+                        if (lote.IsProcessado || lote.IsAguardandoProcessamento)
                         {
                             ConfirmarProcessamento(lote);
                             Salvar(lote);

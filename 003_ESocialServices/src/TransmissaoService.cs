@@ -176,7 +176,7 @@ namespace ESocial.Services {
                     _layoutService, _configService, this);
                 worker.Enviar(onAction);
             } catch (Exception) {
-                
+                throw;
             } finally {
                 Status = StatusTransmissaoService.Ocioso;
             }
@@ -190,7 +190,7 @@ namespace ESocial.Services {
                     _entidadeService, _tarefaService, _configService , this);
                 worker.Consultar(onAction);
             } catch (Exception) {
-
+                throw;
             } finally {
                 Status = StatusTransmissaoService.Ocioso;
             }

@@ -74,6 +74,7 @@ namespace ESocial.Tests
             var env = TestEnvironment.Database();
             var ids = env.Seed(2);
             env.Exec("UPDATE InstanciaTarefa SET Bl_XML = @p0 WHERE Id_InstanciaTarefa = @p1", Encoding.UTF8.GetBytes(TestEnvironment.EventXml("ID2", "12AB")), ids[1]);
+            env.Exec("UPDATE InstanciaTarefa SET Ds_Log = NULL WHERE Id_InstanciaTarefa = @p0", ids[0]);
             var certificate = env.CertificateDescriptor;
 
             foreach (var instancia in env.Instancias.PendentesAssinatura(TestEnvironment.Entidade, TestEnvironment.Exercicio))
@@ -107,6 +108,20 @@ namespace ESocial.Tests
             var log = File.ReadAllText(Path.Combine(env.Profile.LogPath, file));
             Assert.True(log.IndexOf("primeira") < log.IndexOf("segunda"));
             Assert.Contains(":S12", log);
+
+            env.Seed(0);
+            env.Exec("UPDATE Entidade SET EntidadeTransmissora = 16");
+            var e = Assert.Throws<IntegradorException>(() => env.Transmissao.Enviar(TestEnvironment.Entidade, TestEnvironment.Exercicio, TestEnvironment.Evento));
+            Assert.StartsWith("Entidade de transmissão (16) não exite", e.Message);
+            Assert.Throws<IntegradorException>(() => env.Transmissao.Consultar(TestEnvironment.Entidade, TestEnvironment.Exercicio, TestEnvironment.Evento));
+            var servico = Path.Combine(env.Profile.LogPath, $"LogServicoTransmissao_{DateTime.Now.ToShortDateString().Replace("/", "")}-S12.log");
+            File.Delete(servico);
+            worker.Enviar(TestEnvironment.Entidade, TestEnvironment.Exercicio, TestEnvironment.Evento);
+            worker.Consultar(TestEnvironment.Entidade, TestEnvironment.Exercicio, TestEnvironment.Evento);
+            log = File.ReadAllText(servico);
+            Assert.Contains("Log de Envio", log);
+            Assert.Contains("Log de Consulta", log);
+            Assert.Contains("Entidade de transmissão (16) não exite", log);
         }
 
         public static bool Verify(string xml)

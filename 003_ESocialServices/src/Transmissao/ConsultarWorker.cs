@@ -82,6 +82,7 @@ namespace ESocial.Services.Transmissao
             }
             catch (Exception ex)
             {
+                if (OnAction == null) throw;
                 OnAction?.Invoke($"Falha: {ex.Message}", ref _Abort);
             }
         }
@@ -303,7 +304,7 @@ namespace ESocial.Services.Transmissao
             if (item.descricao is System.Dynamic.ExpandoObject)
             {
                 var textos = ((IDictionary<string, object>)item.descricao)["#text"];
-                string[] result = ((System.Collections.IEnumerable)textos).Cast<object>().Select(x => x.ToString()).ToArray();
+                string[] result = (textos is string ? new[] { textos } : ((System.Collections.IEnumerable)textos).Cast<object>()).Select(x => x.ToString()).ToArray();
                 descricao = string.Join(" ", result);
             }
             else

@@ -147,6 +147,8 @@ namespace ESocial.Services.Transmissao
             {
 				if (onAction != null)
 					onAction.Invoke($"Falha: {e.Message}", ref _Abort);
+				else
+					throw;
             }
 
         }

@@ -84,7 +84,7 @@ namespace ESocial.Services.Transmissao
                 throw new IntegradorException($"Entidade de código ({entidade}) não exite");
             }
 
-            EntidadeTransmissao = Entidade;
+            EntidadeTransmissao = entidades.FirstOrDefault(t => t.Codigo == Entidade.EntidadeTransmissora);
             if (EntidadeTransmissao == null)
             {
                 throw new IntegradorException($"Entidade de transmissão ({Entidade.EntidadeTransmissora}) não exite. Esta entidade foi referenciada para transmissão para a entidade {Entidade}");

@@ -26,8 +26,9 @@ namespace ESocial.Services.Transmissao
             {
                 _service.Enviar(entidade, exercicio, evento, (string message, ref bool abort) => { });
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogTransmissao(Origem, "Erro", e.Message, "Envio", LogFileName);
             }
         }
 
@@ -37,8 +38,9 @@ namespace ESocial.Services.Transmissao
             {
                 _service.Consultar(entidade, exercicio, evento, (string message, ref bool abort) => { });
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogTransmissao(Origem, "Erro", e.Message, "Consulta", LogFileName);
             }
         }
 
