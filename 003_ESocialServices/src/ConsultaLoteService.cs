@@ -125,13 +125,13 @@ namespace ESocial.Services
                 writer.Flush();
             }
 
-            string xmlProtocolor = sb.ToString();
+            string xmlProtocolo = sb.ToString();
 
             var protocoloLote = new ProtocoloLote()
             {
                 Lote = lote.Id,
                 Tipo = TipoProtocoloLote.Consulta,
-                XMLEnvio = Encoding.UTF8.GetBytes(xmlProtocolor),
+                XMLEnvio = Encoding.UTF8.GetBytes(xmlProtocolo),
             };
 
             if (lote.Protocolos == null)
@@ -243,15 +243,15 @@ namespace ESocial.Services
                         foreach (dynamic evento in ev)
                         {
                             var idEvento = ((System.Collections.Generic.IDictionary<string, object>)evento)["@Id"];
-                            var retEndo = evento.retornoEvento.eSocial.retornoEvento;
-                            ColetarOcorrencia(ocorrencias, idEvento.ToString(), retEndo);
+                            var retornoEvento = evento.retornoEvento.eSocial.retornoEvento;
+                            ColetarOcorrencia(ocorrencias, idEvento.ToString(), retornoEvento);
                         }
                     }
                     else
                     {
                         var idEvento = ((System.Collections.Generic.IDictionary<string, object>)ev)["@Id"];
-                        var retEndo = ev.retornoEvento.eSocial.retornoEvento;
-                        ColetarOcorrencia(ocorrencias, idEvento.ToString(), retEndo);
+                        var retornoEvento = ev.retornoEvento.eSocial.retornoEvento;
+                        ColetarOcorrencia(ocorrencias, idEvento.ToString(), retornoEvento);
                     }
 
                     lote.Ocorrencias = ocorrencias;
@@ -284,9 +284,9 @@ namespace ESocial.Services
 
             if (processamento.ocorrencias.ocorrencia is IList)
             {
-                foreach(object item2 in processamento.ocorrencias.ocorrencia)
+                foreach(object itemProcessamento in processamento.ocorrencias.ocorrencia)
                 {
-                    ocorrencia.Itens.Add(GetOcorrencia(idEvento, processamento, recibo, item2));
+                    ocorrencia.Itens.Add(GetOcorrencia(idEvento, processamento, recibo, itemProcessamento));
                 }
             }
             else

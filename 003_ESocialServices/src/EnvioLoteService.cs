@@ -230,12 +230,12 @@ namespace ESocial.Services
 
             using (var stream = new MemoryStream(protocoloLote.XMLEnvio))
             {
-                XmlElement XMLEnviolote_ = XDocument.Load(stream).Root.ParseToXmlElement();
-                XmlElement XMLRetornoEnvioLote_ = comunicador.EnviarLoteAsync(XMLEnviolote_, certificate).Result;
+                XmlElement xmlEnvioLote = XDocument.Load(stream).Root.ParseToXmlElement();
+                XmlElement xmlRetornoEnvioLote = comunicador.EnviarLoteAsync(xmlEnvioLote, certificate).Result;
 
-                WriteLog($"Lote[{lote.Id}]-Envio-Retorno.xml", XMLRetornoEnvioLote_.OuterXml);
+                WriteLog($"Lote[{lote.Id}]-Envio-Retorno.xml", xmlRetornoEnvioLote.OuterXml);
 
-                var xRoot = XElement.Parse(XMLRetornoEnvioLote_.OuterXml);
+                var xRoot = XElement.Parse(xmlRetornoEnvioLote.OuterXml);
 
                 try
                 {
@@ -256,7 +256,7 @@ namespace ESocial.Services
                     }
 
                     lote.DescricaoResposta = xDescResposta;
-                    byte[] XMLRetorno = Encoding.Default.GetBytes(XMLRetornoEnvioLote_.OuterXml);
+                    byte[] XMLRetorno = Encoding.Default.GetBytes(xmlRetornoEnvioLote.OuterXml);
                     protocoloLote.XMLResposta = XMLRetorno;
 
                     QualificarLotePorStatus(lote);

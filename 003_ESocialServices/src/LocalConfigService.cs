@@ -28,14 +28,14 @@ namespace ESocial.Services
             {
                 Data_ = new LocalConfigData();
 
-                Decript(Data_);
+                Decrypt(Data_);
                 return Data_;
             }
 
             return Data_;
         }
 
-        private void Decript(LocalConfigData data)
+        private void Decrypt(LocalConfigData data)
         {
             _configuration.GetSection("localConfig").Bind(data);
 

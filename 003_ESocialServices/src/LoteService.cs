@@ -183,11 +183,11 @@ WHERE er.Id_Tarefa = ie.Id_Tarefa
 
                 var itensLote = ItensSemLote(profile, exercicio, entidade, mesRef, evento).ToList();
 
-                var tarefasRemessa = itensLote.GroupBy(t => t.TarefaTransmissao).Select(t => t.Key);
+                var tarefasTransmissao = itensLote.GroupBy(t => t.TarefaTransmissao).Select(t => t.Key);
 
                 var lotes = new List<Lote>();
 
-                tarefasRemessa.ToList().ForEach(tarefaTransmissao =>
+                tarefasTransmissao.ToList().ForEach(tarefaTransmissao =>
                 {
                     var itens = itensLote.Where(t => t.TarefaTransmissao.Equals(tarefaTransmissao)).OrderBy(t => t.Evento).ToList();
 

@@ -37,7 +37,7 @@ namespace ESocial.Services {
             s.AppendLine("VALUES (@Id_Entidade, @Nr_Exercicio, @Id_TarefaRemessa, @Id_TarefaTransmissao, @Id_Evento, ");
             s.AppendLine("    @Tp_Status, @Cd_CodResposta, @Ds_Resposta, @Dt_Recepcao, @Ds_VersaoAppRecepcao, @Ds_ProtocoloEnvio)");
 
-            var p = new[] {
+            var parameters = new[] {
                 new Microsoft.Data.SqlClient.SqlParameter("Id_Entidade", lote.Entidade),
                 new Microsoft.Data.SqlClient.SqlParameter("Nr_Exercicio", lote.Exercicio),
     new Microsoft.Data.SqlClient.SqlParameter("Id_TarefaRemessa", lote.TarefaRemessa),
@@ -51,7 +51,7 @@ namespace ESocial.Services {
     new Microsoft.Data.SqlClient.SqlParameter("Ds_ProtocoloEnvio", lote.ProtocoloEnvio)
             };
 
-            _db.Database.ExecuteSqlRaw(s.ToString(), p);
+            _db.Database.ExecuteSqlRaw(s.ToString(), parameters);
 
 
             var ss = new StringBuilder();
@@ -64,7 +64,7 @@ namespace ESocial.Services {
             ss.AppendLine("  AND Id_EVento = @Id_Evento");
             ss.AppendLine("  AND Tp_Status = @Tp_Status");
             ss.AppendLine("  AND Cd_CodResposta = @Cd_CodResposta");
-            var idLote = _db.Set<MaxLote>().FromSqlRaw(ss.ToString(), p.ToArray()).FirstOrDefault();
+            var idLote = _db.Set<MaxLote>().FromSqlRaw(ss.ToString(), parameters.ToArray()).FirstOrDefault();
             if (idLote != null) {
                 lote.Id = idLote.Max;
             } else {
@@ -85,13 +85,13 @@ namespace ESocial.Services {
             s.AppendLine("    Bl_Ocorrencias = @Bl_Ocorrencias");
             s.AppendLine("WHERE Id_Lote = @Id_Lote");
             var jsonString = JsonConvert.SerializeObject(lote.Ocorrencias);
-            var J = Encoding.UTF8.GetBytes(jsonString);
+            var ocorrenciasBuffer = Encoding.UTF8.GetBytes(jsonString);
 
             _db.Database.ExecuteSqlRaw(s.ToString(),
                 new Microsoft.Data.SqlClient.SqlParameter("Tp_Status", (int)lote.Status),
                 new Microsoft.Data.SqlClient.SqlParameter("Cd_CodResposta", lote.CodResposta),
                 new Microsoft.Data.SqlClient.SqlParameter("Ds_Resposta", lote.DescricaoResposta),
-                new Microsoft.Data.SqlClient.SqlParameter("BL_Ocorrencias", J),
+                new Microsoft.Data.SqlClient.SqlParameter("BL_Ocorrencias", ocorrenciasBuffer),
                 new Microsoft.Data.SqlClient.SqlParameter("Id_Lote", lote.Id));
         }
 

@@ -165,9 +165,9 @@ namespace ESocial.Services.Transmissao
         {
             OnAction?.Invoke("Transmitindo", ref _Abort);
 
-            var hasComunicador = GetComunicador();
+            var comunicador = GetComunicador();
 
-            if (hasComunicador == null)
+            if (comunicador == null)
             {
                 throw new IntegradorException($@"Não há comunicador da receita disponível para a configuração do seu ambiente: {Env.DescricaoAmbiente}");
             }
@@ -183,7 +183,7 @@ namespace ESocial.Services.Transmissao
                 XElement doc = XDocument.Load(xml).Root;
                 var xmlDoc = ParseXElementToXmlElement(doc);
                 // transmitir
-                var retorno = hasComunicador.ConsultarLoteAsync(xmlDoc, null).Result;
+                var retorno = comunicador.ConsultarLoteAsync(xmlDoc, null).Result;
                 // parse do string do retorno para xml E convert to bytes
                 var xmlRetorno = XElement.Parse(retorno.OuterXml);
                 byte[] buffer = Encoding.Default.GetBytes(retorno.OuterXml);

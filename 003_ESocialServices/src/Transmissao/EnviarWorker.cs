@@ -211,7 +211,7 @@ namespace ESocial.Services.Transmissao
 
 			Validar(lote, protocoloLote);
 
-			Tansmitir(lote, protocoloLote);
+			Transmitir(lote, protocoloLote);
 
 			ValidarTransmissao(lote);
 
@@ -291,11 +291,11 @@ namespace ESocial.Services.Transmissao
 				return Path.Combine(appPath, "E-Social_Config", _configService.Get().DirXSDPacoteCom, "LoteEventos\\Envio\\EnvioLoteEventos-v1_1_1.xsd");
 			}
 		}
-		private void Tansmitir(Lote lote, ProtocoloLote protocoloLote)
+		private void Transmitir(Lote lote, ProtocoloLote protocoloLote)
         {
 			OnAction?.Invoke("Transmitindo", ref _Abort);
-			IComunicador? service = GetComunicador();
-			if (service == null)
+			IComunicador? comunicador = GetComunicador();
+			if (comunicador == null)
 				throw new IntegradorException($"Não há comunicador da receita disponível para a configuração do seu ambiente: {Env.DescricaoAmbiente}");
 
 			if (!protocoloLote.IsEnvioLote)
@@ -306,12 +306,12 @@ namespace ESocial.Services.Transmissao
 				var root = XDocument.Load(ms).Root;
 				var parameter = ParseXElementToXmlElement(root);
 				/// ENVIAR LOTE
-				var returnEvent = service.EnviarLoteAsync(parameter, null).Result;
-				var @return = XElement.Parse(returnEvent.OuterXml);
+				var returnEvent = comunicador.EnviarLoteAsync(parameter, null).Result;
+				var xRoot = XElement.Parse(returnEvent.OuterXml);
 
 				try
 				{
-					var retornoEnvioLoteEventos = @return.Elements().First(t => t.Name.LocalName.EndsWith("retornoEnvioLoteEventos"));
+					var retornoEnvioLoteEventos = xRoot.Elements().First(t => t.Name.LocalName.EndsWith("retornoEnvioLoteEventos"));
 					var status = retornoEnvioLoteEventos.Elements().First(t => t.Name.LocalName.EndsWith("status"));
 					var cdResposta = status.Elements().First(t => t.Name.LocalName.EndsWith("cdResposta")).Value;
 					var descResposta = status.Elements().First(t => t.Name.LocalName.EndsWith("descResposta")).Value;

@@ -59,13 +59,13 @@ namespace ESocial.Services.Transmissao
                     Directory.CreateDirectory(Handler.CurrentProfile.LogPath);
                 }
 
-                var strErroDir = Path.Combine(Handler.CurrentProfile.LogPath, strNomeArquivo);
-                if (!File.Exists(strErroDir))
+                var strArquivoLog = Path.Combine(Handler.CurrentProfile.LogPath, strNomeArquivo);
+                if (!File.Exists(strArquivoLog))
                 {
-                    File.Create(strErroDir).Close();
+                    File.Create(strArquivoLog).Close();
                 }
 
-                using (StreamWriter w = File.AppendText(strErroDir))
+                using (StreamWriter w = File.AppendText(strArquivoLog))
                 {
                     AppendLog(strMensagem, w, tipo, origem, transmissao);
                 }
