@@ -196,10 +196,7 @@ namespace ESocial.Services
 
                 WriteLog(String.Format("Lote[{0}]-Consulta-Retorno.xml", lote.Id), retorno.OuterXml);
 
-                var retornar = XElement.Parse(retorno.OuterXml);
-                var encoding = System.Text.Encoding.Default;
-                var bytes = encoding.GetBytes(retorno.OuterXml);
-                protocoloLote.XMLResposta = bytes;
+                protocoloLote.XMLResposta = Encoding.Default.GetBytes(retorno.OuterXml);
 
                 try
                 {
@@ -345,10 +342,10 @@ namespace ESocial.Services
                     IdEvento = idEvento,
                     Tipo = tipo == 1 ? TipoOcorrenciaLoteItem.Erro : TipoOcorrenciaLoteItem.Advertencia,
                     Codigo = codigo,
-                    Mensagem = descricao.ToString(),
+                    Mensagem = descricao,
                     NrRecibo = recibo?.nrRecibo,
                 };
-            };
+            }
         }
 
         protected void QualificarLotePorOcorrencia(Lote lote)

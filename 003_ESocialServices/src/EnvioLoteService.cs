@@ -256,8 +256,7 @@ namespace ESocial.Services
                     }
 
                     lote.DescricaoResposta = xDescResposta;
-                    byte[] XMLRetorno = Encoding.Default.GetBytes(xmlRetornoEnvioLote.OuterXml);
-                    protocoloLote.XMLResposta = XMLRetorno;
+                    protocoloLote.XMLResposta = Encoding.Default.GetBytes(xmlRetornoEnvioLote.OuterXml);
 
                     QualificarLotePorStatus(lote);
 

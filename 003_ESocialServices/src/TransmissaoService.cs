@@ -64,7 +64,7 @@ namespace ESocial.Services {
             ss.AppendLine("  AND Id_EVento = @Id_Evento");
             ss.AppendLine("  AND Tp_Status = @Tp_Status");
             ss.AppendLine("  AND Cd_CodResposta = @Cd_CodResposta");
-            var idLote = _db.Set<MaxLote>().FromSqlRaw(ss.ToString(), parameters.ToArray()).FirstOrDefault();
+            var idLote = _db.Set<MaxLote>().FromSqlRaw(ss.ToString(), parameters).FirstOrDefault();
             if (idLote != null) {
                 lote.Id = idLote.Max;
             } else {
@@ -167,7 +167,7 @@ namespace ESocial.Services {
             }
         }
 
-        public static string Origem = $"LogEvento_transmissão_eSocial";
+        public static string Origem = "LogEvento_transmissão_eSocial";
         public void Enviar(int entidade, int exercicio, string evento, EnviarAction? onAction = null) {
             CheckOcioso();
             try {
@@ -230,8 +230,7 @@ namespace ESocial.Services {
         }
 
         public string GetCertificado() {
-            var k = "certificado";
-            return _configService.GetParameter(k);
+            return _configService.GetParameter("certificado");
         }
     }
 

@@ -184,10 +184,8 @@ namespace ESocial.Services.Transmissao
                 var xmlDoc = ParseXElementToXmlElement(doc);
                 // transmitir
                 var retorno = comunicador.ConsultarLoteAsync(xmlDoc, null).Result;
-                // parse do string do retorno para xml E convert to bytes
-                var xmlRetorno = XElement.Parse(retorno.OuterXml);
-                byte[] buffer = Encoding.Default.GetBytes(retorno.OuterXml);
-                protocoloLote.XMLResposta = buffer;
+                // converter o retorno para bytes
+                protocoloLote.XMLResposta = Encoding.Default.GetBytes(retorno.OuterXml);
 
                 try
                 {

@@ -126,7 +126,7 @@ namespace ESocial.Services.Transmissao
             {
 				_Abort = false;
 				OnAction?.Invoke($"Entidade: {Entidade.Codigo} | Exercício: {Exercicio} | Evento: {Evento}", ref _Abort);
-				OnAction?.Invoke($"Buscando pendências de envio", ref _Abort);
+				OnAction?.Invoke("Buscando pendências de envio", ref _Abort);
 				var itensLote = GetPendenciasTransmissao().ToList();
 				if (itensLote.Count() == 0)
                 {
@@ -323,8 +323,7 @@ namespace ESocial.Services.Transmissao
 
 					lote.DescricaoResposta = descResposta;
 
-					var retornaoRecepcao = Encoding.Default.GetBytes(returnEvent.OuterXml);
-					protocoloLote.XMLResposta = retornaoRecepcao;
+					protocoloLote.XMLResposta = Encoding.Default.GetBytes(returnEvent.OuterXml);
 
 					OnAction?.Invoke("Qualificando lote", ref _Abort);
 					/// QUALIFICAR O LOTE

@@ -7,9 +7,9 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using global::ESocial.Assets.Helpers;
-using global::ESocial.Assets.XML;
-using global::ESocial.Services.Receita;
+using ESocial.Assets.Helpers;
+using ESocial.Assets.XML;
+using ESocial.Services.Receita;
 using Environment = System.Environment;
 
 namespace ESocial.Services.Transmissao
@@ -182,7 +182,7 @@ namespace ESocial.Services.Transmissao
 
             if (lote.IsNaoProcessadoIndisponibilidade)
             {
-                throw new IntegradorException($"Lote não processado por indisponibilidade do e-Social. Tente mais tarde.");
+                throw new IntegradorException("Lote não processado por indisponibilidade do e-Social. Tente mais tarde.");
             }
         }
 
@@ -199,7 +199,7 @@ namespace ESocial.Services.Transmissao
 
             var exe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var config = _configService.Get();
-            var configDir = Handler.Parametros.Simplificado ? $"E-Social_Config_S10" : $"E-Social_Config";
+            var configDir = Handler.Parametros.Simplificado ? "E-Social_Config_S10" : "E-Social_Config";
 
             var path = Path.Combine(exe, configDir, config.DirXMLLote);
 
