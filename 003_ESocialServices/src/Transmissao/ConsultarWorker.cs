@@ -43,9 +43,9 @@ namespace ESocial.Services.Transmissao
         public IEnumerable<Lote> GetLotesPendentes()
         {
             var result = new List<Lote>();
-            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, 0));
-            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, 1));
-            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, 2));
+            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, (int)StatusLote.AguardandoProcessamento));
+            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, (int)StatusLote.ProcessadoSucesso));
+            result.AddRange(Service.ConsultarLotes(Evento, Entidade.Codigo, Exercicio, -1, (int)StatusLote.ProcessadoAdvertencia));
             return result;
         }
         protected EnviarAction OnAction { get; private set; }
