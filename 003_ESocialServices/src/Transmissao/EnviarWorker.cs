@@ -306,8 +306,8 @@ namespace ESocial.Services.Transmissao
 				var root = XDocument.Load(ms).Root;
 				var parameter = ParseXElementToXmlElement(root);
 				/// ENVIAR LOTE
-				var returnEvent = comunicador.EnviarLoteAsync(parameter, null).Result;
-				var xRoot = XElement.Parse(returnEvent.OuterXml);
+				var retorno = comunicador.EnviarLoteAsync(parameter, null).Result;
+				var xRoot = XElement.Parse(retorno.OuterXml);
 
 				try
 				{
@@ -323,7 +323,7 @@ namespace ESocial.Services.Transmissao
 
 					lote.DescricaoResposta = descResposta;
 
-					protocoloLote.XMLResposta = Encoding.Default.GetBytes(returnEvent.OuterXml);
+					protocoloLote.XMLResposta = Encoding.Default.GetBytes(retorno.OuterXml);
 
 					OnAction?.Invoke("Qualificando lote", ref _Abort);
 					/// QUALIFICAR O LOTE
