@@ -175,8 +175,6 @@ namespace ESocial.Services {
                 var worker = new EnviarWorker(this, entidade, exercicio, evento, _db, _entidadeService, _tarefaService,
                     _layoutService, _configService, this);
                 worker.Enviar(onAction);
-            } catch (Exception) {
-                throw;
             } finally {
                 Status = StatusTransmissaoService.Ocioso;
             }
@@ -189,8 +187,6 @@ namespace ESocial.Services {
                 var worker = new ConsultarWorker(this, entidade, exercicio, evento,
                     _entidadeService, _tarefaService, _configService , this);
                 worker.Consultar(onAction);
-            } catch (Exception) {
-                throw;
             } finally {
                 Status = StatusTransmissaoService.Ocioso;
             }
